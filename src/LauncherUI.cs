@@ -6,6 +6,7 @@ using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using UnityEngine.Networking;
+using Debug = UnityEngine.Debug;
 
 namespace HelbreathLauncher
 {
@@ -753,7 +754,7 @@ namespace HelbreathLauncher
             MakeLine("ListR", pane.transform, paneX + 24 + PANE_X1 - paneX - 48 - 1, listTop, 1, listH, BRASS_DIM);
             _musicTrackListContent = listBg;
 
-            RefreshMusicTrackList(paneX + 36, listTop + 8);
+            RefreshMusicTrackList(12, 8);
         }
 
         private void BuildVolumeSlider(Transform parent, float x, float y, float w, float h)
@@ -829,7 +830,7 @@ namespace HelbreathLauncher
         }
 
         // Cached layout anchor so Add/Clear can re-draw without losing the
-        // list's own top-left position in pane-local design coordinates.
+        // rows' top-left position, measured from the list rect's own top-left corner.
         private float _musicListAnchorX, _musicListAnchorY;
 
         private void RefreshMusicTrackList(float startX, float startY)

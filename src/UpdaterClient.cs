@@ -12,6 +12,9 @@ namespace HelbreathLauncher
 {
     public class UpdaterClient : MonoBehaviour
     {
+        /// <summary>
+        /// Update host. Override via HJ_LAUNCHER_UPDATE_URL.
+        /// </summary>
         public string UpdateBaseUrl = "http://dl.launcher-updates.example";
         public string LocalVersion { get; private set; } = "(none)";
         private string ManifestUrl => UpdateBaseUrl.TrimEnd('/') + "/manifest.json";
@@ -95,6 +98,8 @@ namespace HelbreathLauncher
 
         void Awake()
         {
+            string url = Environment.GetEnvironmentVariable("HJ_LAUNCHER_UPDATE_URL");
+            if (!string.IsNullOrEmpty(url)) UpdateBaseUrl = url;
             LoadLocalVersion();
         }
 
