@@ -10,8 +10,6 @@ namespace HelbreathLauncher
     /// </summary>
     public static class DesktopShortcut
     {
-        private const string ShortcutName = "Heldenian Journey Launcher.url";
-
         // Made once the shortcut exists, so a shortcut the player deleted is not made again.
         private static string MarkerPath => Path.Combine(LauncherSettings.DataDir, "desktop-shortcut.created");
 
@@ -29,7 +27,7 @@ namespace HelbreathLauncher
                 }
 
                 string exe = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
-                string shortcut = Path.Combine(desktop, ShortcutName);
+                string shortcut = Path.Combine(desktop, LauncherWindowTitle.Title + ".url");
                 File.WriteAllText(shortcut, "[InternetShortcut]\r\nURL=" + new Uri(exe).AbsoluteUri + "\r\n");
 
                 Directory.CreateDirectory(LauncherSettings.DataDir);

@@ -10,7 +10,7 @@ namespace HelbreathLauncher
     /// </summary>
     public static class LauncherWindowTitle
     {
-        private const string Title = "Heldenian Journey Launcher";
+        internal const string Title = "Heldenian Journey Launcher";
 
         [DllImport("user32.dll")]
         private static extern IntPtr GetActiveWindow();

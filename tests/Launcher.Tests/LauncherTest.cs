@@ -47,7 +47,7 @@ namespace Launcher.Tests
             Environment.SetEnvironmentVariable("HJ_LAUNCHER_AUTOUPDATE", null);
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             Player.Reset();
             foreach (KeyValuePair<string, string> v in _saved) Environment.SetEnvironmentVariable(v.Key, v.Value);
@@ -143,8 +143,9 @@ namespace Launcher.Tests
     }
 
     /// <summary>
-    /// A loopback update host for one test: serves its folder with byte ranges, and logs each
-    /// request's path and Range header. It can ignore Range, and hold back the game files.
+    /// A loopback update host for one test, which points the launcher at itself: serves its
+    /// folder with byte ranges and logs each request's path and Range header. It can ignore
+    /// Range, and hold back the game files.
     /// </summary>
     public sealed class UpdateHost : IDisposable
     {

@@ -17,6 +17,12 @@ namespace Launcher.Tests
 
         private UpdateHost Host => _host ?? (_host = new UpdateHost(Path.Combine(Temp, "host")));
 
+        public override void Dispose()
+        {
+            base.Dispose();
+            _host?.Dispose();
+        }
+
         private void Installed(string manifest, params string[] pathsAndContents)
         {
             WriteFiles(Directory.CreateDirectory(InstallDir).FullName, pathsAndContents);
