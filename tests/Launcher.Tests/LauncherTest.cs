@@ -56,12 +56,18 @@ namespace Launcher.Tests
 
         protected UpdaterClient Updater => Launcher.GetComponent<UpdaterClient>();
 
-        /// <summary>A new scene with the launcher, run until its update check has an answer.</summary>
-        protected void Start()
+        /// <summary>A new scene with the launcher's GameObject, as example/ makes it; no frame run yet.</summary>
+        protected void Create()
         {
             Player.Reset();
             Launcher = new GameObject("Launcher");
             Launcher.AddComponent<LauncherUI>();
+        }
+
+        /// <summary>A new scene with the launcher, run until its update check has an answer.</summary>
+        protected void Start()
+        {
+            Create();
             RunUntil(() => Updater != null && Updater.CurrentState != UpdaterClient.State.Idle
                 && Updater.CurrentState != UpdaterClient.State.Checking);
         }

@@ -12,9 +12,7 @@ namespace Launcher.Tests
         [Fact]
         public void StartShowsPlayPaneTabsAndStatusBarThenChecksForUpdates()
         {
-            Player.Reset();
-            Launcher = new GameObject("Launcher");
-            Launcher.AddComponent<HelbreathLauncher.LauncherUI>();
+            Create();
             Player.Frame();
 
             Assert.Equal(900, UnityEngine.Screen.width);
