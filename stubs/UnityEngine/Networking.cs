@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: UnityWebRequest and its download handlers. Requests are real:
-// they hand on to HttpClient on a worker task, and file:/// URLs read the local file.
+// they hand on to HttpClient on a worker task, and file:/// URLs read the local file. As in the
+// engine, an HTTP error response's body reaches the download handler too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,12 +75,12 @@ namespace UnityEngine.Networking
                         using (HttpResponseMessage response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token))
                         {
                             responseCode = (long)response.StatusCode;
+                            await Receive(await response.Content.ReadAsStreamAsync(cts.Token), cts.Token);
                             if (!response.IsSuccessStatusCode)
                             {
                                 Finish(Result.ProtocolError, "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase);
                                 return;
                             }
-                            await Receive(await response.Content.ReadAsStreamAsync(cts.Token), cts.Token);
                         }
                     }
                     Finish(Result.Success, null);
@@ -106,7 +107,7 @@ namespace UnityEngine.Networking
         {
             result = outcome;
             error = message;
-            downloadHandler?.Complete(outcome == Result.Success);
+            downloadHandler?.Complete(outcome == Result.ConnectionError);
         }
 
         public void Dispose() { downloadHandler?.Dispose(); }
@@ -125,7 +126,7 @@ namespace UnityEngine.Networking
         public string text { get { return Encoding.UTF8.GetString(data); } }
 
         internal virtual void ReceiveData(byte[] bytes, int count) { _buffer.Write(bytes, 0, count); }
-        internal virtual void Complete(bool succeeded) { }
+        internal virtual void Complete(bool aborted) { }
         public virtual void Dispose() { }
     }
 
@@ -133,8 +134,8 @@ namespace UnityEngine.Networking
     {
     }
 
-    /// <summary>Writes the body to a file, or appends to it; a failed request removes the file
-    /// when removeFileOnAbort is set.</summary>
+    /// <summary>Writes the body to a file, or appends to it; a transfer that breaks off removes the
+    /// file when removeFileOnAbort is set.</summary>
     public sealed class DownloadHandlerFile : DownloadHandler
     {
         private readonly string _path;
@@ -149,10 +150,10 @@ namespace UnityEngine.Networking
 
         internal override void ReceiveData(byte[] bytes, int count) { _file.Write(bytes, 0, count); }
 
-        internal override void Complete(bool succeeded)
+        internal override void Complete(bool aborted)
         {
             _file.Dispose();
-            if (!succeeded && removeFileOnAbort) File.Delete(_path);
+            if (aborted && removeFileOnAbort) File.Delete(_path);
         }
 
         public override void Dispose() { _file.Dispose(); }
