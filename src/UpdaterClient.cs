@@ -239,8 +239,8 @@ namespace HelbreathLauncher
         }
 
         /// <summary>
-        /// Zip-package update. The archive is downloaded, the install directory is
-        /// swept clean, and the archive is extracted into it.
+        /// Zip-package update. The archive is downloaded and verified, the install
+        /// directory is swept clean, and the archive is extracted into it.
         /// </summary>
         IEnumerator InstallZip(Manifest remote, string version)
         {
@@ -260,6 +260,25 @@ namespace HelbreathLauncher
             {
                 ReportStatus(State.Error, "Download failed");
                 yield break;
+            }
+            // Verify the archive (size, then SHA256) before the install dir is touched.
+            long actualLen = new FileInfo(zipPath).Length;
+            if (f.size > 0 && actualLen != f.size)
+            {
+                try { File.Delete(zipPath); } catch { }
+                ReportStatus(State.Error, $"Update failed on {f.path}: size {actualLen} != {f.size}. Press Update to retry.");
+                yield break;
+            }
+            if (!string.IsNullOrEmpty(f.sha256))
+            {
+                var hashTask = System.Threading.Tasks.Task.Run(() => Sha256OfFile(zipPath));
+                while (!hashTask.IsCompleted) { yield return null; }
+                if (!string.Equals(hashTask.IsFaulted ? null : hashTask.Result, f.sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    try { File.Delete(zipPath); } catch { }
+                    ReportStatus(State.Error, $"Update failed on {f.path}: the download did not verify (sha256). Press Update to retry.");
+                    yield break;
+                }
             }
             // The install dir is a launcher-owned location, so we sweep it clean
             // first — this removes leftover files from a previous game version
@@ -608,7 +627,11 @@ namespace HelbreathLauncher
                     yield return null;
                 }
                 if (req.result != UnityWebRequest.Result.Success)
+                {
                     Debug.LogError("[UpdaterClient] Download failed: " + req.error);
+                    // An error response's body or a partial file is no download.
+                    try { dh.Dispose(); File.Delete(destPath); } catch { }
+                }
             }
         }
 
