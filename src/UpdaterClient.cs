@@ -15,7 +15,7 @@ namespace HelbreathLauncher
         /// <summary>
         /// Update host. Override via HJ_LAUNCHER_UPDATE_URL.
         /// </summary>
-        public string UpdateBaseUrl = "http://dl.launcher-updates.example";
+        public string UpdateBaseUrl = "https://dl.launcher-updates.example";
         public string LocalVersion { get; private set; } = "(none)";
         private string ManifestUrl => UpdateBaseUrl.TrimEnd('/') + "/manifest.json";
 
