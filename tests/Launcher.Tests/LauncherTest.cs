@@ -126,7 +126,8 @@ namespace Launcher.Tests
             File.WriteAllText(Path.Combine(DataDir, "settings.json"), json);
         }
 
-        internal static string Sha(string content) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(content)));
+        internal static string Sha(string content) => Sha(Encoding.UTF8.GetBytes(content));
+        internal static string Sha(byte[] content) => Convert.ToHexStringLower(SHA256.HashData(content));
 
         /// <summary>A manifest listing each path with the size and SHA256 of the content after it.</summary>
         internal static string Manifest(string version, params string[] pathsAndContents)

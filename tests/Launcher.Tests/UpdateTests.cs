@@ -142,9 +142,11 @@ namespace Launcher.Tests
         public void ZipUpdateSweepsTheInstallFolderAndExtracts()
         {
             Installed(Manifest("1"), "leftover.txt", "old", "old/deep.txt", "old");
-            string zip = Path.Combine(Host.Root, "game.zip"), manifest = Path.Combine(Host.Root, "manifest.json");
+            string zip = Path.Combine(Host.Root, "game.zip");
+            void PublishZip(string fields) =>
+                File.WriteAllText(Path.Combine(Host.Root, "manifest.json"), "{\"version\":\"2\",\"files\":[{\"path\":\"game.zip\"" + fields + "}]}");
             // The host answers 404 for a zip it doesn't have: the installed game stays.
-            File.WriteAllText(manifest, "{\"version\":\"2\",\"files\":[{\"path\":\"game.zip\"}]}");
+            PublishZip("");
             Start();
             Update(State.Error);
             Assert.Equal("Status   Download failed", TextOf("StatusLine"));
@@ -153,20 +155,19 @@ namespace Launcher.Tests
             string content = Path.Combine(Temp, "zip");
             WriteFiles(content, "Heldenian Journey.exe", "game", "data/x.txt", "x");
             ZipFile.CreateFromDirectory(content, zip);
-            string sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(zip)));
             // A zip that doesn't match the manifest's size or SHA256 is not installed either.
-            File.WriteAllText(manifest, "{\"version\":\"2\",\"files\":[{\"path\":\"game.zip\",\"size\":1}]}");
+            PublishZip(",\"size\":1");
             Start();
             Update(State.Error);
             Assert.StartsWith("Status   Update failed on game.zip: size " + new FileInfo(zip).Length + " != 1.", TextOf("StatusLine"));
-            File.WriteAllText(manifest, "{\"version\":\"2\",\"files\":[{\"path\":\"game.zip\",\"sha256\":\"" + Sha("other") + "\"}]}");
+            PublishZip(",\"sha256\":\"" + Sha("other") + "\"");
             Start();
             Update(State.Error);
             Assert.Contains("did not verify (sha256)", TextOf("StatusLine"));
             Assert.Equal("old", Game("old/deep.txt"));
             Assert.False(File.Exists(Path.Combine(InstallDir, "_pending.zip")));
 
-            File.WriteAllText(manifest, "{\"version\":\"2\",\"files\":[{\"path\":\"game.zip\",\"sha256\":\"" + sha + "\"}]}");
+            PublishZip(",\"sha256\":\"" + Sha(File.ReadAllBytes(zip)) + "\"");
             Start();
             Update(State.UpToDate);
 
