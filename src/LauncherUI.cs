@@ -545,7 +545,7 @@ namespace HelbreathLauncher
         private GameObject MakeBigButton(Transform parent,
             float x, float y, float w, float h,
             string goName, string label,
-            UnityEngine.Events.UnityAction onClick)
+            UnityAction onClick)
         {
             GameObject btnObj = new GameObject(goName);
             btnObj.transform.SetParent(parent, false);
@@ -729,11 +729,11 @@ namespace HelbreathLauncher
 
             // ---- Track controls ----
             MakePlainBrassButton(pane.transform, paneX + 24,  paneY + 140, 140, 28, "ADD TRACKS",
-                new UnityAction(OnAddMusicTracksClick));
+                OnAddMusicTracksClick);
             MakePlainBrassButton(pane.transform, paneX + 174, paneY + 140, 140, 28, "STOP PREVIEW",
-                new UnityAction(OnStopPreviewClick));
+                OnStopPreviewClick);
             MakePlainBrassButton(pane.transform, paneX + 324, paneY + 140, 140, 28, "CLEAR LIST",
-                new UnityAction(OnClearTracksClick));
+                OnClearTracksClick);
 
             // ---- Track list ----
             MakeText("PlaylistHdr", pane.transform, "PLAYLIST",
@@ -773,9 +773,9 @@ namespace HelbreathLauncher
 
             // Step buttons
             MakePlainBrassButton(parent, x + w + 6,  y - h * 0.5f, 32, 32, "-",
-                new UnityAction(() => AdjustVolume(-0.1f)));
+                () => AdjustVolume(-0.1f));
             MakePlainBrassButton(parent, x + w + 6 + 36, y - h * 0.5f, 32, 32, "+",
-                new UnityAction(() => AdjustVolume(0.1f)));
+                () => AdjustVolume(0.1f));
         }
 
         private void AdjustVolume(float delta)
@@ -1001,7 +1001,7 @@ namespace HelbreathLauncher
 
         private void MakePlainBrassButton(Transform parent,
             float x, float y, float w, float h, string label,
-            UnityEngine.Events.UnityAction onClick)
+            UnityAction onClick)
         {
             GameObject btnObj = new GameObject("Btn_" + label);
             btnObj.transform.SetParent(parent, false);
