@@ -444,10 +444,9 @@ namespace HelbreathLauncher
                 btn.colors = cb;
                 btn.onClick.AddListener(() => ShowTab((Tab)idx));
 
-                Text lblText = MakeText("Lbl_" + labels[i], btnObj.transform, labels[i],
-                                        18, true, INACTIVE, 0, 0, TAB_W, TAB_H,
-                                        TextAnchor.MiddleCenter, true);
-                _tabLabels[i] = lblText;
+                _tabLabels[i] = MakeText("Lbl_" + labels[i], btnObj.transform, labels[i],
+                                         18, true, INACTIVE, 0, 0, TAB_W, TAB_H,
+                                         TextAnchor.MiddleCenter, true);
             }
         }
 
@@ -973,8 +972,7 @@ namespace HelbreathLauncher
                                       slotX, y, slotW, 32,
                                       TextAnchor.MiddleCenter);
 
-            System.Action cycle = null;
-            cycle = () =>
+            System.Action cycle = () =>
             {
                 // The label is re-read through the getter, so it shows what was actually stored.
                 int n = Mathf.Clamp(getIdx(), 0, options.Length - 1);
