@@ -972,7 +972,7 @@ namespace HelbreathLauncher
                                       slotX, y, slotW, 32,
                                       TextAnchor.MiddleCenter);
 
-            System.Action cycle = () =>
+            System.Action refreshValue = () =>
             {
                 // The label is re-read through the getter, so it shows what was actually stored.
                 int n = Mathf.Clamp(getIdx(), 0, options.Length - 1);
@@ -986,14 +986,14 @@ namespace HelbreathLauncher
                     // wraps to the last option. For example, with 4 options, index 0 goes to 3.
                     int n = (getIdx() - 1 + options.Length) % options.Length;
                     setIdx(n);
-                    cycle();
+                    refreshValue();
                 });
             MakePlainBrassButton(parent, slotX + slotW + 6 + 36, y, 32, 32, ">",
                 () =>
                 {
                     int n = (getIdx() + 1) % options.Length;
                     setIdx(n);
-                    cycle();
+                    refreshValue();
                 });
         }
 
