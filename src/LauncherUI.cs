@@ -1179,9 +1179,8 @@ namespace HelbreathLauncher
         // only the marker of the selected tab is shown.
         private void UpdateTabIndicator()
         {
-            // The loop bound of 5 matches the tab count. Markers are created on the first call,
-            // then only shown or hidden after that.
-            for (int i = 0; i < 5; i++)
+            // Markers are created on the first call, then only shown or hidden after that.
+            for (int i = 0; i < _tabIndicators.Length; i++)
             {
                 if (_tabIndicators[i] == null)
                 {
