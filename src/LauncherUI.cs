@@ -1213,16 +1213,16 @@ namespace HelbreathLauncher
             // 355: RETRY spans 265 to 525 and PLAY ANYWAY spans 545 to 805, leaving a 20-unit gap.
             // In the normal layout, both sit in the same 355 to 715 slot, and only one is ever
             // active at a time.
-            float updateW = checkFailed ? 260 : 360;
+            float buttonW = checkFailed ? 260 : 360;
             SetTopLeftRect(updateRt,
                 checkFailed ? _actionX - 90f : _actionX,
                 _actionY, 
-                updateW, 96f);
+                buttonW, 96f);
                 
             SetTopLeftRect(playRt,
                 checkFailed ? _actionX + 190f : _actionX,
                 _actionY, 
-                updateW, 96f);
+                buttonW, 96f);
 
             if (playLabel != null)
             {
