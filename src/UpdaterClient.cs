@@ -40,7 +40,7 @@ namespace HelbreathLauncher
         /// <param name="fraction">0..1</param>
         /// <param name="bytesDone">bytes downloaded so far</param>
         /// <param name="bytesTotal">total bytes (0 if unknown)</param>
-        /// <param name="bytesPerSec">current speed in MB/s</param>
+        /// <param name="speedMBps">current speed in MB/s</param>
         /// <param name="etaSeconds">estimated seconds remaining (0 if unknown)</param>
         /// <param name="fileDisplay">human-readable file description</param>
         public event Action<float, long, long, float, int, string> OnProgress;
